@@ -263,7 +263,7 @@ namespace org.pritevo.csiow
 					if(!bresult)
 						continue;
 					//convert the IntPtr to a String
-					IntPtr pDevicePath=new IntPtr(buffer.ToInt32()+4);
+					IntPtr pDevicePath=new IntPtr(buffer.ToInt64()+4);
 					string path=Marshal.PtrToStringAuto(pDevicePath);
 					if(path==null)
 						continue;
