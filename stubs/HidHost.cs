@@ -54,19 +54,20 @@ namespace HidStandIn
 			return true;
 		}
 		/// <summary>
-		/// Queues a message for the registered window, if there is one, through Mono's internal
-		/// XplatUI.PostMessage.
+		/// Queues a message for the registered window through Mono's internal XplatUI.PostMessage;
+		/// false where no window is registered.
 		/// </summary>
-		public static void postMessage(int msg, int wParam)
+		public static bool postMessage(int msg, int wParam)
 		{
 			IntPtr window=registeredWindow();
 			if(window==IntPtr.Zero)
-				return;
+				return false;
 			Assembly forms=typeof(Form).Assembly;
 			Type msgType=forms.GetType("System.Windows.Forms.Msg");
 			Type[] parameters=new Type[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) };
 			MethodInfo post=forms.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.NonPublic | BindingFlags.Static, null, parameters, null);
 			post.Invoke(null, new object[] { window, Enum.ToObject(msgType, msg), new IntPtr(wParam), IntPtr.Zero });
+			return true;
 		}
 	}
 }
