@@ -231,15 +231,11 @@ int SetupDiGetDeviceInterfaceDetail(intptr_t set, SP_DEVICE_INTERFACE_DATA *data
 	return unlockWith(1);
 }
 
+int CloseHandle(int h);
+
 int SetupDiDestroyDeviceInfoList(intptr_t set)
 {
-	pthread_mutex_lock(&lock);
-	Handle *s = get(set, DEVICE_INFO_SET);
-	if (s == NULL)
-		return fail(ERROR_INVALID_HANDLE);
-	free(s->paths);
-	s->kind = FREE;
-	return unlockWith(1);
+	return CloseHandle((int)set);
 }
 
 int CreateFile(const char *fileName, unsigned access, int shareMode, void *securityAttributes, int creation, int flags, int templateFile)
