@@ -248,6 +248,7 @@ namespace org.pritevo.csiow
 				}
 				else
 				{
+					index ++;
 					int buffersize=-1;
 					// The first call only asks for the size of the detail buffer.
 					bresult=HidDevice.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref sdid, IntPtr.Zero, 0, ref buffersize, IntPtr.Zero);
@@ -261,15 +262,17 @@ namespace org.pritevo.csiow
 					Marshal.WriteInt32(buffer, 4 + Marshal.SystemDefaultCharSize);
 					bresult=HidDevice.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref sdid, buffer,buffersize, ref buffersize, IntPtr.Zero);
 					if(!bresult)
+					{
+						Marshal.FreeHGlobal(buffer);
 						continue;
+					}
 					//convert the IntPtr to a String
 					IntPtr pDevicePath=new IntPtr(buffer.ToInt64()+4);
 					string path=Marshal.PtrToStringAuto(pDevicePath);
+					Marshal.FreeHGlobal(buffer);
 					if(path==null)
 						continue;
 					list.Add(path);
-					Marshal.FreeHGlobal(buffer);
-					index ++;
 				}
 			}
 			while(done);
