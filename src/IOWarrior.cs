@@ -186,6 +186,8 @@ namespace org.pritevo.csiow
 				size=reportSizeIO;
 			}
 			byte[] buffer=report.getReportData(new byte[size]);
+			// Pinned while the write may be pending; the OVERLAPPED is on this stack.
+			GCHandle pinned=GCHandle.Alloc(buffer, GCHandleType.Pinned);
 			HidDevice.SECURITY_ATTRIBUTES sa=new HidDevice.SECURITY_ATTRIBUTES();
 			sa.nLength=Marshal.SizeOf(sa);
 			IntPtr[] events=new IntPtr[1];
@@ -204,6 +206,7 @@ namespace org.pritevo.csiow
 			else if(!HidDevice.GetOverlappedResult(fd, ref ovlp, ref written, false))
 				error=new IowError(IowError.Type.WRITE_FAILED, this, "Write failed", Marshal.GetLastWin32Error());
 			HidDevice.CloseHandle(events[0].ToInt32());
+			pinned.Free();
 			return error;
 		}
 		public override string ToString()

@@ -55,8 +55,11 @@ namespace org.pritevo.csiow
 			
 		internal void shutdown()
 		{
-			if(shutdownEvent!=IntPtr.Zero)
-				HidDevice.SetEvent(shutdownEvent);
+			lock(this)
+			{
+				if(shutdownEvent!=IntPtr.Zero)
+					HidDevice.SetEvent(shutdownEvent);
+			}
 		}
 		internal void run()
 		{
@@ -65,6 +68,7 @@ namespace org.pritevo.csiow
 			int iR=0;
 			int bytesRead=0;
 			int fd=0;
+			GCHandle pinned=new GCHandle();
 			try
 			{
 				if(iowInterface==INTERFACE_IO)
@@ -78,6 +82,10 @@ namespace org.pritevo.csiow
 					iR=iow.getReportSizeSM();
 				}
 				byte[] inBuffer = new byte[iR];
+				// A pending read completes after ReadFile returns, so the buffer and the OVERLAPPED
+				// keep one address until run() ends: the buffer pinned, the struct on this stack.
+				pinned=GCHandle.Alloc(inBuffer, GCHandleType.Pinned);
+				NativeOverlapped ovlp=this.ovlp;
 
 				while(true)
 				{
@@ -131,12 +139,17 @@ namespace org.pritevo.csiow
 			}
 			finally
 			{
-				// The handles are zeroed after closing, so a later shutdown() no longer signals a
-				// closed handle.
-				HidDevice.CloseHandle(readEvent.ToInt32());
-				HidDevice.CloseHandle(shutdownEvent.ToInt32());
-				readEvent = IntPtr.Zero;
-				shutdownEvent = IntPtr.Zero;
+				if(pinned.IsAllocated)
+					pinned.Free();
+				// The handles are closed and zeroed under the lock that shutdown() holds, so it
+				// never signals a closed handle.
+				lock(this)
+				{
+					HidDevice.CloseHandle(readEvent.ToInt32());
+					HidDevice.CloseHandle(shutdownEvent.ToInt32());
+					readEvent = IntPtr.Zero;
+					shutdownEvent = IntPtr.Zero;
+				}
 			}
 		}
 	}
