@@ -236,7 +236,7 @@ namespace org.pritevo.csiow
 
 			HidDevice.HidD_GetHidGuid(ref guid);
 			deviceInfoSet=HidDevice.SetupDiGetClassDevs(ref guid, null, 0, HidDevice.DIGCF_PRESENT | HidDevice.DIGCF_DEVICEINTERFACE);
-			if(deviceInfoSet.ToInt32()==-1)
+			if(deviceInfoSet.ToInt64()==-1)
 				throw new IowManagerException(new IowError(IowError.Type.LIB_ERROR,null,"Unable to retrieve the list of HID-Devices",Marshal.GetLastWin32Error()));
 			
 			do
@@ -487,7 +487,7 @@ namespace org.pritevo.csiow
 
 				deviceNotifyHandle = HidDevice.RegisterDeviceNotification(mc.Handle, buffer, 0);
 				Marshal.FreeHGlobal(buffer);
-				if(deviceNotifyHandle.ToInt32()==IntPtr.Zero.ToInt32())
+				if(deviceNotifyHandle.ToInt64()==IntPtr.Zero.ToInt64())
 					throw new Win32Exception();
 			}
 			catch(Exception exc)

@@ -39,8 +39,8 @@ namespace org.pritevo.csiow
 		}
 		protected override void WndProc(ref Message m)
 		{
-			int wParam = m.WParam.ToInt32();
-			int lParam = m.LParam.ToInt32();
+			long wParam = m.WParam.ToInt64();
+			long lParam = m.LParam.ToInt64();
 
 			// Other device-change codes are swallowed, and only non-device-change messages go to
 			// the default handler.
