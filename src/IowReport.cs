@@ -19,16 +19,15 @@ namespace org.pritevo.csiow
 			data=new byte[64];
 		}
 		/// <summary>
-		/// The raw buffer is copied as is, id included, but only its first 63 bytes; byte 63 stays
-		/// zero.
+		/// The raw buffer is copied as is, id included, at most 64 bytes.
 		/// </summary>
 		public IowReport(byte[] data)
 		{
 			this.data=new byte[64];
 			if(data!=null)
 			{
-				// copy at most PAYLOAD_SIZE bytes
-				for(int i=0;i<data.Length &&i<PAYLOAD_SIZE;i++)
+				// copy at most PAYLOAD_SIZE bytes after the id
+				for(int i=0;i<data.Length &&i<=PAYLOAD_SIZE;i++)
 					this.data[i]=data[i];
 			}
 		}
@@ -43,8 +42,8 @@ namespace org.pritevo.csiow
 			this.data[0]=reportId;
 			if(data!=null)
 			{
-				// copy at most PAYLOAD_SIZE-1 bytes
-				for(int i=0;i<data.Length && i<62;i++)
+				// copy at most PAYLOAD_SIZE bytes
+				for(int i=0;i<data.Length && i<PAYLOAD_SIZE;i++)
 					this.data[i+1]=data[i];
 			}			
 		}
@@ -124,8 +123,8 @@ namespace org.pritevo.csiow
 			// With a null or empty buffer, a full 64-byte copy is returned, id included.
 			if(data==null || data.Length<1)
 				return getInternalArray();
-			// Copies the id and bytes 1..62 into the caller's buffer, at most 63 bytes.
-			for(int i=0;i<data.Length && i<PAYLOAD_SIZE;i++)
+			// Copies the id and the payload into the caller's buffer, at most 64 bytes.
+			for(int i=0;i<data.Length && i<=PAYLOAD_SIZE;i++)
 				data[i]=this.data[i];
 			return data;
 		}
@@ -151,7 +150,7 @@ namespace org.pritevo.csiow
 				data=rep.getInternalArray();
 		}
 		/// <summary>
-		/// A null data leaves bytes 1..63 zero; otherwise bytes 1..62 are filled or zero-padded.
+		/// A null data leaves bytes 1..63 zero; otherwise bytes 1..63 are filled or zero-padded.
 		/// </summary>
 		public void set(byte reportId, byte[] data)
 		{
@@ -159,7 +158,7 @@ namespace org.pritevo.csiow
 			this.data[0]=reportId;
 			if(data!=null)
 			{
-				for(int i=0;i<62;i++)
+				for(int i=0;i<PAYLOAD_SIZE;i++)
 				{
 					if(i<data.Length)
 						this.data[i+1]=data[i];

@@ -47,11 +47,11 @@ public class ReportTests
 			raw[i]=(byte)(i+1);
 		IowReport fromRaw=new IowReport(raw);
 		Assert.Equal(63, fromRaw[62]);
-		Assert.Equal(0, fromRaw[63]);
+		Assert.Equal(64, fromRaw[63]);
 		IowReport withId=new IowReport(0x02, raw);
 		Assert.Equal(0x02, withId.getReportId());
 		Assert.Equal(62, withId[62]);
-		Assert.Equal(0, withId[63]);
+		Assert.Equal(63, withId[63]);
 		IowReport copy=new IowReport(fromRaw);
 		Assert.Equal(fromRaw, copy);
 		copy[1]=0;
@@ -67,6 +67,8 @@ public class ReportTests
 		byte[] buffer=new byte[3];
 		Assert.Same(buffer, report.getReportData(buffer));
 		Assert.Equal(new byte[] { 0x00, 0xAA, 0xBB }, buffer);
+		report[63]=0xDD;
+		Assert.Equal(0xDD, report.getReportData(new byte[64])[63]);
 	}
 }
 
