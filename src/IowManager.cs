@@ -354,12 +354,12 @@ namespace org.pritevo.csiow
 						continue;
 					}
 					result = HidDevice.HidP_GetCaps(preparsedData, ref caps);
+					HidDevice.HidD_FreePreparsedData(ref preparsedData);
 					
 					if(result == 0) {
 						HidDevice.CloseHandle(fd);
 						continue;
 					}
-					HidDevice.HidD_FreePreparsedData(ref preparsedData);
 
 					/*
 					*  get Interface Number
