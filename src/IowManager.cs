@@ -102,6 +102,7 @@ namespace org.pritevo.csiow
 			if(!isopen)
 				return;
 			removeDeviceChangeCatcher();
+			lock(deviceChangeMutex)
 			lock(deviceList)
 			{
 				while(deviceList.Count>0)
