@@ -210,8 +210,11 @@ namespace org.pritevo.csiow
 			for(int i=0;i<deviceList.Count;i++)
 			{
 				IOWarrior iow=(IOWarrior)deviceList[i];
-				list.Add(iow.getFilenameIO());
-				list.Add(iow.getFilenameSM());
+				// A board still waiting for its other interface has only one path.
+				if(iow.getFilenameIO()!=null)
+					list.Add(iow.getFilenameIO());
+				if(iow.getFilenameSM()!=null)
+					list.Add(iow.getFilenameSM());
 			}
 			return list;
 		}
