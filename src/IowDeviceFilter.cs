@@ -25,32 +25,18 @@ namespace org.pritevo.csiow
 			// Duplicates are stored again.
 			switch (product) 
 			{
-				case 5376:
-				{
+				case IowConst.IOWARRIOR_40:
+				case IowConst.IOWARRIOR_24:
+				case IowConst.IOWARRIOR_56:
+				case IowConst.IOWARRIOR_USB_EX:
+				case IowConst.IOWARRIOR_100:
 					break;
-				}
-				case 5377:
-				{
-					break;
-				}
-				case 5379:
-				{
-					break;
-				}
-				case 5393:
-				{
-					break;
-				}
-				case 5394:
-				{
-					break;
-				}
 				default:
 				{
 					throw new ArgumentException("Product-Id is invalid [" + string.Format("{0:x4}", product) + "]");
 				}
 			}
-			IowDeviceFilter.DeviceId f = new IowDeviceFilter.DeviceId(product, serial);
+			DeviceId f = new DeviceId(product, serial);
 			al.Add(f);
 		}
 		public void addProduct(int product)
@@ -69,7 +55,7 @@ namespace org.pritevo.csiow
 			{
 				for (int i = 0; i < al.Count; i++)
 				{
-					IowDeviceFilter.DeviceId f = (IowDeviceFilter.DeviceId) al[i];
+					DeviceId f = (DeviceId) al[i];
 					if (f.product == product)
 					{
 						// A stored serial of 0 is a wildcard matching any serial of that product,
