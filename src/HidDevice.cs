@@ -35,11 +35,6 @@ namespace org.pritevo.csiow
 			internal int Reserved;
 		}
 		[StructLayout(LayoutKind.Sequential)]
-		internal struct SP_DEVICE_INTERFACE_DETAIL_DATA
-		{
-			internal int cbSize;
-		}
-		[StructLayout(LayoutKind.Sequential)]
 		internal struct SECURITY_ATTRIBUTES
 		{
 			internal int nLength;

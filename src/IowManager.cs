@@ -44,7 +44,6 @@ namespace org.pritevo.csiow
 		/// </summary>
 		public static IowError open(IowDeviceChangeListener listener)
 		{
-			IowError opError=IowError.OK;
 			if(Environment.OSVersion.Platform!=PlatformID.Win32NT)
 				throw new PlatformNotSupportedException("OS Windows98SE or lower is not supported");
 
@@ -87,7 +86,7 @@ namespace org.pritevo.csiow
 				isopen=false;
 				return e.getError();
 			}
-			return opError;
+			return IowError.OK;
 		}
 		public static bool isOpen()
 		{
@@ -127,7 +126,7 @@ namespace org.pritevo.csiow
 		private static void fireDeviceChange(int action, IOWarrior iow)
 		{
 				DeviceNotifyThread dnt=new DeviceNotifyThread(devListener, action, iow);
-				Thread t=new Thread(new ThreadStart(dnt.run));;
+				Thread t=new Thread(new ThreadStart(dnt.run));
 				t.Start();
 		}
 
@@ -233,7 +232,6 @@ namespace org.pritevo.csiow
 			HidDevice.SP_DEVICE_INTERFACE_DATA sdid=new HidDevice.SP_DEVICE_INTERFACE_DATA();
 			// 28 is the size of SP_DEVICE_INTERFACE_DATA on a 32-bit process.
 			sdid.cbSize = 28;
-			HidDevice.SP_DEVICE_INTERFACE_DETAIL_DATA spdidd=new HidDevice.SP_DEVICE_INTERFACE_DETAIL_DATA();
 
 			IntPtr deviceInfoSet;
 			Guid guid=new Guid();
@@ -259,7 +257,6 @@ namespace org.pritevo.csiow
 					if(buffersize==-1)
 						continue;
 				
-					spdidd.cbSize=Marshal.SizeOf(spdidd);
 					IntPtr buffer=Marshal.AllocHGlobal(buffersize);
 					// cbSize of the detail struct: 4 bytes of size plus one character, e.g. 6 with
 					// Unicode.
@@ -472,7 +469,6 @@ namespace org.pritevo.csiow
 		/// </summary>
 		static void addDeviceChangeCatcher()
 		{
-			int devHandle=mc.Handle.ToInt32();
 			IntPtr buffer;
 			int size;
 			try
@@ -491,7 +487,7 @@ namespace org.pritevo.csiow
 
 				deviceNotifyHandle = HidDevice.RegisterDeviceNotification(mc.Handle, buffer, 0);
 				Marshal.FreeHGlobal(buffer);
-				if(deviceNotifyHandle.ToInt64()==IntPtr.Zero.ToInt64())
+				if(deviceNotifyHandle==IntPtr.Zero)
 					throw new Win32Exception();
 			}
 			catch(Exception exc)

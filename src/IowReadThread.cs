@@ -30,7 +30,7 @@ namespace org.pritevo.csiow
 			// Auto-reset and initially unsignalled, so one shutdown() ends exactly one wait in
 			// run().
 			shutdownEvent=new IntPtr(HidDevice.CreateEvent(ref saAttributes, 0, 0, ""));
-			if(shutdownEvent.ToInt32()==IntPtr.Zero.ToInt32())
+			if(shutdownEvent==IntPtr.Zero)
 			{
 				Console.WriteLine("create shutdownEvent failed");
 				return;
@@ -38,7 +38,7 @@ namespace org.pritevo.csiow
 			// The read event starts signalled; ReadFile resets it when an overlapped read is
 			// queued.
 			readEvent=new IntPtr(HidDevice.CreateEvent(ref saAttributes, 0, 1, ""));
-			if(readEvent.ToInt32()==IntPtr.Zero.ToInt32())
+			if(readEvent==IntPtr.Zero)
 			{
 				Console.WriteLine("create readEvent failed");
 				return;
@@ -115,8 +115,7 @@ namespace org.pritevo.csiow
 							// size is passed on.
 							if(bytesRead==iR)
 							{
-								IowReport rep = new IowReport(inBuffer);
-								iow.reportUpdate(rep);
+								iow.reportUpdate(new IowReport(inBuffer));
 							}
 						}
 						else if(event_signaled==HidDevice.WAIT_TIMEOUT)

@@ -62,7 +62,7 @@ namespace org.pritevo.csiow
 			IowReport rep=o as IowReport;
 			if(rep==null)
 				return false;
-			if(rep==(this))
+			if(rep==this)
 				return true;
 
 			byte[] tmp=rep.getInternalArray();
@@ -100,8 +100,7 @@ namespace org.pritevo.csiow
 		}
 		public IowSpecialMode getSpecialMode()
 		{
-			IowSpecialMode mode=IowSpecialMode.getByReportId(data[0]);
-			return mode;
+			return IowSpecialMode.getByReportId(data[0]);
 		}
 		/// <summary>
 		/// Copies data from IowReport.
