@@ -226,7 +226,7 @@ namespace org.pritevo.csiow
 			int result=0;
 			bool bresult=false;
 			int index=0;
-			bool done=true;
+			bool moreInterfaces=true;
 
 			ArrayList list=new ArrayList();
 			HidDevice.SP_DEVICE_INTERFACE_DATA sdid=new HidDevice.SP_DEVICE_INTERFACE_DATA();
@@ -246,7 +246,7 @@ namespace org.pritevo.csiow
 				result = HidDevice.SetupDiEnumDeviceInterfaces(deviceInfoSet, 0, ref guid, index, ref sdid);
 				if(result==0)
 				{
-					done=false;
+					moreInterfaces=false;
 				}
 				else
 				{
@@ -276,7 +276,7 @@ namespace org.pritevo.csiow
 					list.Add(path);
 				}
 			}
-			while(done);
+			while(moreInterfaces);
 			HidDevice.SetupDiDestroyDeviceInfoList(deviceInfoSet);
 			return list;
 		}

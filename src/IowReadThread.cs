@@ -65,7 +65,7 @@ namespace org.pritevo.csiow
 		{
 			uint event_signaled;
 			int result;
-			int iR=0;
+			int reportSize=0;
 			int bytesRead=0;
 			int fd=0;
 			GCHandle pinned=new GCHandle();
@@ -74,14 +74,14 @@ namespace org.pritevo.csiow
 				if(iowInterface==INTERFACE_IO)
 				{
 					fd=iow.getFileDescriptorIO();
-					iR=iow.getReportSizeIO();
+					reportSize=iow.getReportSizeIO();
 				}
 				else
 				{
 					fd=iow.getFileDescriptorSM();
-					iR=iow.getReportSizeSM();
+					reportSize=iow.getReportSizeSM();
 				}
-				byte[] inBuffer = new byte[iR];
+				byte[] inBuffer = new byte[reportSize];
 				// A pending read completes after ReadFile returns, so the buffer and the OVERLAPPED
 				// keep one address until run() ends: the buffer pinned, the struct on this stack.
 				pinned=GCHandle.Alloc(inBuffer, GCHandleType.Pinned);
@@ -90,7 +90,7 @@ namespace org.pritevo.csiow
 				while(true)
 				{
 					bytesRead=0;
-					result=HidDevice.ReadFile(fd, inBuffer, iR, ref bytesRead, ref ovlp );
+					result=HidDevice.ReadFile(fd, inBuffer, reportSize, ref bytesRead, ref ovlp );
 					// Error 38 from ReadFile ends the loop; any other failure still goes on to
 					// wait on the events.
 					if((result==0 && Marshal.GetLastWin32Error()!=38) || result!=0)
@@ -113,7 +113,7 @@ namespace org.pritevo.csiow
 							}
 							// Short reads are dropped; only a buffer filled to the full report
 							// size is passed on.
-							if(bytesRead==iR)
+							if(bytesRead==reportSize)
 							{
 								iow.reportUpdate(new IowReport(inBuffer));
 							}

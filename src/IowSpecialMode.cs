@@ -2,7 +2,7 @@ namespace org.pritevo.csiow
 {
 	/// <summary>
 	/// This is where you can get your different device modes from.
-	/// IowSpecialMode.PIN_STAUS is just the "normal" mode. Some devices support special modes, 
+	/// IowSpecialMode.PIN_STATUS is just the "normal" mode. Some devices support special modes, 
 	/// like IIC or LED_MATRIX, which is not available in IO mode.
 	/// </summary>
 	public sealed class IowSpecialMode
